@@ -11,7 +11,7 @@ using CORE.Interfaces;
 using CORE.Settings;
 using CORE.Synchronizer.Slack;
 using CORE.Synchronizing;
-using ALDANIX.Business;
+using LWP.Business;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -87,10 +87,10 @@ namespace CORE.Synchronizer
             get
             {
                 // CodeBase is a file URI, and GetDirectoryName turns it into a path starting with
-                // file:\; removing those six characters leaves a plain folder path.
+                // file:\ (Windows) or file: (Mono); removing that prefix leaves a plain folder path.
                 string fullPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-                if (fullPath.StartsWith(@"file:\"))
-                    fullPath = fullPath.Substring(6);
+                if (fullPath.StartsWith("file:"))
+                    fullPath = fullPath.Substring(5).TrimStart('\\');
 
                 return fullPath;
             }
@@ -184,7 +184,7 @@ namespace CORE.Synchronizer
                 AddToSlack(message);
 
             if (CurrentSyncInfo != null)
-                CurrentSyncInfo.LogError(message, null);
+                CurrentSyncInfo.LogError(message, (Exception)null);
         }
 
         public void LogEvent(string message, bool reportToSlack = false)

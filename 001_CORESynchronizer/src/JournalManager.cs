@@ -141,9 +141,9 @@ namespace CORE.Synchronizer
         {
             string folder = Path.Combine(Settings.JournalLocation, forClient);
             if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
-            // Windows file searches ignore case, so this pattern also finds the ".Journal" files
-            // that SaveJournal writes.
-            var files = Directory.GetFiles(folder, "*.journal");
+            // The pattern matches the ".Journal" files that SaveJournal writes, also where the file
+            // system is case-sensitive.
+            var files = Directory.GetFiles(folder, "*.Journal");
             List<JournalRecord> result = new List<JournalRecord>();
             foreach (var file in files)
             {
@@ -204,7 +204,7 @@ namespace CORE.Synchronizer
         {
             string folder = System.IO.Path.Combine(Settings.JournalLocation, forClient);
             if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
-            var files = System.IO.Directory.EnumerateFiles(folder, "*.journal");
+            var files = System.IO.Directory.EnumerateFiles(folder, "*.Journal");
             // A null result means either an empty folder or an unreadable file that was set aside
             // as ".ERROR". Callers cannot tell these two cases apart.
             if (!files.Any()) return null;

@@ -80,10 +80,10 @@ namespace CORE.Synchronizer {
 			get {
 				var codeBase = Assembly.GetExecutingAssembly().CodeBase;
 				string path = System.IO.Path.GetDirectoryName( codeBase );
-				// CodeBase is a URI, so GetDirectoryName leaves a "file:\" prefix. Stripping its 6
-				// characters leaves a plain local path.
-				if ( path.StartsWith( @"file:\" ) )
-					path = path.Substring( 6 );
+				// CodeBase is a URI, so GetDirectoryName leaves a "file:\" prefix (Windows) or a
+				// "file:" prefix (Mono). Stripping it leaves a plain local path.
+				if ( path.StartsWith( "file:" ) )
+					path = path.Substring( 5 ).TrimStart( '\\' );
 				return path;
 			}
 		}
@@ -785,7 +785,7 @@ namespace CORE.Synchronizer {
 				src = this.Core.Get( journal.RepoName , journal.CoreKey );
 				if ( src == null ) {
 					var error = "[" + clientName + "] ERROR! The Core item [" + journal.RepoName + "]." + journal.CoreKey + " does NOT exist!";
-					SyncInfo.LogError( error , null );
+					SyncInfo.LogError( error , (Exception)null );
 					SyncStatus.LogError( error ?? "" , true );
 					// Returning true archives the entry, because the core item it points to no
 					// longer exists.
@@ -909,7 +909,7 @@ namespace CORE.Synchronizer {
 				// These run on background tasks and read the shared SyncInfo, which another
 				// journal may already have replaced.
 				Task.Run( () => JSON.DumpToFile( infoFile , SyncInfo ) );
-				Task.Run( () => SendErrorToSupport( this.SyncInfo.Subject , messages , null , true ) );
+				Task.Run( () => SendErrorToSupport( this.SyncInfo.Subject , messages , (IClientSynchronizer)null , true ) );
 			} else {
 				JournalManager.SkipJournal( journal );
 			}

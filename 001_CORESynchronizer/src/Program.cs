@@ -5,7 +5,7 @@
 using System;
 using System.Windows.Forms;
 using System.Diagnostics;
-using ALDANIX.Business;
+using LWP.Business;
 
 namespace CORE.Synchronizer
 {

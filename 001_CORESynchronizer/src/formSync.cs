@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using CORE.Synchronizing;
 using CORE.Support;
-using ALDANIX.Business;
+using LWP.Business;
 
 namespace CORE.Synchronizer
 {

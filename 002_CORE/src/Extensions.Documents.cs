@@ -15,14 +15,14 @@ using System.Xml.Serialization.Advanced;
 using CORE.Support;
 using LWP.Business;
 
-namespace CORE
+namespace LWP.Business
 {
     /// <summary>
     /// ***** SERIALIZATION SETTINGS *****
     ///
     /// Camel case property names, indented output, ISO dates in UTC, dates read as DateTimeOffset.
     /// </summary>
-    public static class xJSON
+    public static class JSON
     {
         public static string CurrentAppPath
         {
@@ -80,8 +80,7 @@ namespace CORE
 
         public static void SetupDefaultJsonSettings()
         {
-            // Makes later JsonConvert calls without explicit settings use LWP.Business.JSON's
-            // settings, not the ones in this class.
+            // Makes later JsonConvert calls without explicit settings use this class's settings.
             JsonConvert.DefaultSettings = () => LWP.Business.JSON.SerializerSettings;
         }
 
@@ -143,7 +142,7 @@ namespace CORE
             if(typeof(T) == typeof(JObject))
                 return DeserializeToCamelCase<T>(json);
 
-            var results = JsonConvert.DeserializeObject<T>(json, xJSON.SerializerSettings);
+            var results = JsonConvert.DeserializeObject<T>(json, JSON.SerializerSettings);
             return results;
         }
 
@@ -153,14 +152,14 @@ namespace CORE
             // leading whitespace are deserialized as they are.
             if (!dataString.StartsWith("{"))
             {
-                var xx = JsonConvert.DeserializeObject<T>(dataString, xJSON.SerializerSettings);
+                var xx = JsonConvert.DeserializeObject<T>(dataString, JSON.SerializerSettings);
                 return xx;
             }
 
             var jsonObj =   JObject.Parse(dataString);
             // Re-serializing through the camel-case resolver renames top-level dictionary keys;
             // "FirstName" becomes "firstName".
-            var jsonObjCC = JObject.FromObject(jsonObj.ToObject<Dictionary<string,object>>(), xJSON.Serializer);
+            var jsonObjCC = JObject.FromObject(jsonObj.ToObject<Dictionary<string,object>>(), JSON.Serializer);
 
             return jsonObjCC.ToObject<T>();
         }

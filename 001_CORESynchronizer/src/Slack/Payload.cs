@@ -2,7 +2,7 @@
  * Defines the JSON body of a Slack webhook post: the channel, the user name and the message text.
  */
 using CORE.Settings;
-using ALDANIX.Business;
+using LWP.Business;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -7,7 +7,7 @@
  */
 using CORE.Interfaces;
 using CORE.Settings;
-using ALDANIX.Business;
+using LWP.Business;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Specialized;

@@ -145,9 +145,9 @@ namespace CORE.Support
         private string AppPath()
         {
             var codebase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-            // CodeBase is a URI, so its folder starts with "file:\" and that prefix is removed to
-            // get a path.
-            if (codebase.StartsWith("file:\\")) codebase = codebase.Substring(6);
+            // CodeBase is a URI, so its folder starts with "file:\" (Windows) or "file:" (Mono)
+            // and that prefix is removed to get a path.
+            if (codebase.StartsWith("file:")) codebase = codebase.Substring(5).TrimStart('\\');
 
             return codebase;
         }
