@@ -81,11 +81,15 @@ namespace CORE.Synchronizer
         {
 
             string fromName = info.From;
+            // SaveJournal points the record at each copy it writes, so the caller's own file path
+            // is put back afterwards for the archive that follows.
+            string filePath = info.JournalFilePath;
             Settings.Synchronizers.ForEach(x =>
                 {
                     if (fromName != x.Name)
                         SaveJournal(x.Name, info);
                 });
+            info.JournalFilePath = filePath;
 
 
         }

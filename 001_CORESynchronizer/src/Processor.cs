@@ -983,9 +983,9 @@ namespace CORE.Synchronizer {
 				this.Core.SendEmail( request );
 			}
 
-			// The support address is set here after the client email has gone out. No send follows
-			// it in this method.
+			// The support address gets the email too, after the client's support address.
 			request.ToEmail = this.Settings.ErrorEmail;
+			this.Core.SendEmail( request );
 		}
 
 		internal void SendErrorToSupport( string subject , List<string> messages , string clientName , bool sendToClientSupport = true ) {
@@ -1029,7 +1029,12 @@ namespace CORE.Synchronizer {
 			var messages = new List<string>() {
 				message
 			};
-			SendErrorToSupport( name + ": OFFLINE!" , messages , sync , true );
+			// The notice goes out through core, so it cannot be sent while core itself is offline.
+			try {
+				SendErrorToSupport( name + ": OFFLINE!" , messages , sync , true );
+			} catch ( CoreOfflineException sendEx ) {
+				SyncStatus.LogEvent( "Could not send the OFFLINE notice for " + name + ": " + sendEx.Message , false );
+			}
 
 		}
 
