@@ -31,6 +31,7 @@ namespace Stubs.ClientSystem
     {
         private ClientSynchronizerSetup _setup;
         private SynchronizeProcessInfo _current;
+        private ClientSettings _settings;
 
         private string Folder => Path.Combine(_setup.Settings.TempLocation, _setup.AppId);
 
@@ -38,16 +39,21 @@ namespace Stubs.ClientSystem
 
         private string RecordFile(string repoName, string clientKey) => In("records", repoName, clientKey + ".json");
 
+        /// <summary>
+        /// Keeps what it is given, and reads its settings file once, so the support address is
+        /// known while the client is offline too.
+        /// </summary>
         public void Setup(ClientSynchronizerSetup setupInfo)
         {
             _setup = setupInfo;
+            _settings = JSON.LoadFromFile<ClientSettings>(In("settings.json"));
         }
 
         public MessageResponse IsOnline => Directory.Exists(Folder)
             ? MessageResponse.IsSuccessful()
             : MessageResponse.HasFailed("the client folder " + Folder + " is missing.");
 
-        public string SupportEmailAddress => JSON.LoadFromFile<ClientSettings>(In("settings.json"))?.SupportEmailAddress;
+        public string SupportEmailAddress => _settings?.SupportEmailAddress;
 
         public void SetCurrentSyncInformation(SynchronizeProcessInfo info)
         {
