@@ -49,16 +49,11 @@ namespace CORE.Tests
             var saved = JSON.LoadFromFile<JObject>(Path.Combine(StandIns.AppFolder, StandIns.ServiceCode + "_Globals.json"));
             Assert.Equal(2, (long)saved["testOrderCounts"]);
 
-            _standIns.StopCore();
-            try
+            _standIns.WhileCoreStopped(() =>
             {
                 processor.ResetCoreLogin();
                 Assert.False(processor.IsCoreOnline());
-            }
-            finally
-            {
-                _standIns.StartCore();
-            }
+            });
         }
 
         [Fact]

@@ -155,16 +155,11 @@ namespace CORE.Tests
             Assert.True(processor.IsCoreOnline());
             ClientChange("ClientA", "Patient", "a1", new { name = "Ann" });
 
-            _standIns.StopCore();
-            try
+            _standIns.WhileCoreStopped(() =>
             {
                 processor.DoSyncProcess();
                 Assert.False(processor.IsCoreOnline());
-            }
-            finally
-            {
-                _standIns.StartCore();
-            }
+            });
             Assert.Single(Files(Path.Combine(Clients, "ClientA", "queue"), "*.json"));
             Assert.Empty(Files(CoreQueue));
 

@@ -69,7 +69,15 @@ namespace CORE.Tests
             Core.Start();
         }
 
-        public void StopCore() => Core.Dispose();
+        /// <summary>
+        /// Runs the action with the CORE stand-in stopped, and starts it again afterwards.
+        /// </summary>
+        public void WhileCoreStopped(Action action)
+        {
+            Core.Dispose();
+            try { action(); }
+            finally { StartCore(); }
+        }
 
         /// <summary>
         /// Empties core's data, the journal queues and the client systems, and makes the two

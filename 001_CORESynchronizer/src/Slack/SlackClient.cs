@@ -1,13 +1,9 @@
 /*
- * Posts one message to a Slack incoming webhook as a Payload in the form field named payload, the
- * way SlackLogger posts its own. The proxy is read from ProxySettings.Json when the synchronizer
- * settings ask for one.
+ * Posts one message to a Slack incoming webhook as a Payload, through the same post as SlackLogger
+ * (form field payload, proxy from ProxySettings.Json when the synchronizer settings ask for one).
  */
-using CORE.Settings;
 using CORE.Synchronizing;
-using LWP.Business;
-using System.Collections.Specialized;
-using System.Net;
+using System;
 
 namespace CORE.Synchronizer.Slack
 {
@@ -31,25 +27,7 @@ namespace CORE.Synchronizer.Slack
                 Text = text
             };
 
-            using (WebClient client = new WebClient())
-            {
-                NameValueCollection data = new NameValueCollection();
-                data["payload"] = JSON.Serialize(payload);
-
-                if (_settings.UseProxy)
-                {
-                    var proxySett = JSON.LoadFromFile<ProxySettings>("ProxySettings.Json");
-                    if (proxySett != null)
-                    {
-                        if (string.IsNullOrEmpty(proxySett.UserName))
-                            client.Proxy = new WebProxy(proxySett.Url, true);
-                        else
-                            client.Proxy = new WebProxy(proxySett.Url, false, null, new NetworkCredential(proxySett.UserName, proxySett.Password));
-                    }
-                }
-
-                client.UploadValues(_hook, "POST", data);
-            }
+            SlackLogger.Post(new Uri(_hook), _settings.UseProxy, payload);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace CORE.Synchronizer.Slack
         /// </summary>
         private ILogger OtherLogger;
 
-        private readonly Encoding _encoding = new UTF8Encoding();
+        private static readonly Encoding _encoding = new UTF8Encoding();
 
         private SlackLogger() { }
 
@@ -163,6 +163,15 @@ namespace CORE.Synchronizer.Slack
         }
         private void PostMessage(Payload payload)
         {
+            Post(Settings.Hook, Settings.UseProxy, payload);
+        }
+
+        /// <summary>
+        /// Posts a payload to a webhook as the form field payload; SlackClient posts through here
+        /// too.
+        /// </summary>
+        internal static void Post(Uri hook, bool useProxy, object payload)
+        {
             string payloadJson = JSON.Serialize(payload);
 
             using (WebClient client = new WebClient())
@@ -173,7 +182,7 @@ namespace CORE.Synchronizer.Slack
                 // ProxySettings.Json is resolved against the current directory and read again on
                 // every post. Without a user name, local addresses bypass the proxy; with one,
                 // every address goes through the proxy using the given credentials.
-                if (Settings.UseProxy)
+                if (useProxy)
                 {
                     var proxySett = JSON.LoadFromFile<ProxySettings>("ProxySettings.Json");
                     if (proxySett != null)
@@ -190,7 +199,7 @@ namespace CORE.Synchronizer.Slack
 
                 // UploadValues sends the form URL-encoded and blocks until the webhook replies; a
                 // failed request throws to the caller.
-                var response = client.UploadValues(Settings.Hook, "POST", data);
+                var response = client.UploadValues(hook, "POST", data);
 
                 string responseText = _encoding.GetString(response);
             }
