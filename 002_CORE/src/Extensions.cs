@@ -223,7 +223,9 @@ namespace CORE
 
                 var userOffset = DateTimeOffset.Parse(userTimeZone.Replace("'", ""));
 
-                var universalDateTime = dateTime.ToUniversalTime();
+                // A date of unspecified kind is the user's own time, so this machine's zone is not
+                // applied to it.
+                var universalDateTime = dateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(dateTime, DateTimeKind.Utc) : dateTime.ToUniversalTime();
                 var localDateTime = universalDateTime - userOffset.Offset;
 
                 return localDateTime;

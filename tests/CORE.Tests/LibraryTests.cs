@@ -51,6 +51,7 @@ namespace CORE.Tests
             var utc = new DateTime(2020, 1, 1, 12, 0, 0, DateTimeKind.Utc);
             Assert.Equal(14, utc.ToUserTimeZone("2020-01-01T00:00:00+02:00").Hour);
             Assert.Equal(10, utc.ReduceUserTimeZone("2020-01-01T00:00:00+02:00").Hour);
+            Assert.Equal(10, new DateTime(2020, 1, 1, 12, 0, 0).ReduceUserTimeZone("2020-01-01T00:00:00+02:00").Hour);
             Assert.Equal(utc, utc.ToUserTimeZone("not a zone"));
         }
 
@@ -82,6 +83,7 @@ namespace CORE.Tests
             Assert.Equal("Ann", only.Rows[0]["Name"]);
             Assert.Equal("Oslo", only.AESDecryptOnly("IV", 42, "City").Rows[0]["City"]);
 
+            Assert.NotEqual("Oslo", Table().AESEncryptOnly("IV", 42, "city").Rows[0]["City"]);
             Assert.Throws<ArgumentException>(() => Table().AESEncryptIgnore("IV", 42, "Missing"));
             Assert.ThrowsAny<Exception>(() => encrypted.AESDecrypt("IV", "wrong key"));
         }
@@ -156,6 +158,15 @@ namespace CORE.Tests
                 Assert.Contains("ok", connector.GetAsync("x").Result);
                 Assert.Equal(2, listener.Cookies.Count);
             }
+            var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            using (var connector = new SafeConnector(null, $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/", TimeSpan.FromSeconds(1)))
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.ThrowsAny<OperationCanceledException>(() => connector.GetAsync("x").GetAwaiter().GetResult());
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "a timed-out request was retried: " + watch.Elapsed);
+            }
+            silent.Stop();
         }
 
         [Fact]
@@ -179,6 +190,13 @@ namespace CORE.Tests
             Assert.Contains("first line", complete);
             Assert.Contains("\"status\": \"done\"", complete);
             Assert.False(File.Exists(pending));
+
+            foreach (var header in new[] { "", "{ \"progress\": \"ha" })
+            {
+                File.WriteAllText(pending, header + "\n/***\nkept line\n");
+                Assert.Null(CommandLog.Start(name).Progress);
+                Assert.Contains("kept line", File.ReadAllText(pending));
+            }
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace CORE.RequestAndResponses {
     public class ShareReportRequest {
         public List<string> Emails { get; set; }
         public string Comment { get; set; }
-        string Subject { get; set; }
+        public string Subject { get; set; }
         public List<string> Keys { get; set; }
         public Dictionary<string, string> Reports { get; set; }
     }

@@ -130,13 +130,17 @@ namespace CORE.Support
                 // Stops the setters below from each rewriting the file while state is being
                 // copied; one save is done after the flag is cleared.
                 _skip = true;
-                var tempCommandLog = JSON.Deserialize<CommandLog>(json);
-                Progress = tempCommandLog.Progress;
-                DateStarted = tempCommandLog.DateStarted;
-                Status = tempCommandLog.Status;
-                // A pending file with no JSON or invalid JSON makes the deserialized object null,
-                // and this throws.
-                Arguments = tempCommandLog.Arguments;
+                // A pending file with no JSON or broken JSON, as an interrupted write leaves it,
+                // has no state to restore; the command starts afresh and keeps its log lines.
+                CommandLog tempCommandLog = null;
+                try { tempCommandLog = JSON.Deserialize<CommandLog>(json); } catch (Newtonsoft.Json.JsonException) { }
+                if (tempCommandLog != null)
+                {
+                    Progress = tempCommandLog.Progress;
+                    DateStarted = tempCommandLog.DateStarted;
+                    Status = tempCommandLog.Status;
+                    Arguments = tempCommandLog.Arguments;
+                }
             }
             _skip = false;
             SaveLog();
@@ -189,6 +193,7 @@ namespace CORE.Support
         public void Finish()
         {
             DateFinished = DateTime.Now;
+            SaveLog();
 
             WriteToLog("+++++++++++++++++++++++++++++++++++++++++++++++++++++++");
             WriteToLog($"*FINISHED: {DateFinished}");

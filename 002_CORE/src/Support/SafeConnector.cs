@@ -323,15 +323,16 @@ namespace CORE.Support
             /// HttpRequestException, on TaskCanceledException, or on any status that is neither 2xx
             /// nor 409. The waits are 3^n seconds: 3, 9 and 27, which is 39 seconds in all. If the
             /// last attempt still fails, the final response is returned or the exception is
-            /// rethrown.
+            /// rethrown. A request cancelled by its caller or by the client's Timeout is not
+            /// retried, and a wait ends when it is cancelled.
             /// </summary>
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
                 Policy
                     .Handle<HttpRequestException>()
-                    .Or<TaskCanceledException>()
+                    .Or<TaskCanceledException>(ex => !cancellationToken.IsCancellationRequested)
                     .OrResult<HttpResponseMessage>(x => !((int)x.StatusCode==409 || x.IsSuccessStatusCode))
                     .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(3, retryAttempt)))
-                    .ExecuteAsync(() => base.SendAsync(request, cancellationToken));
+                    .ExecuteAsync(token => base.SendAsync(request, token), cancellationToken);
         }
 
     }

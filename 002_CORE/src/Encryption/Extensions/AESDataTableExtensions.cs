@@ -78,7 +78,7 @@ namespace CORE.Encryption.Extensions
                     DataRow drowReturnTable = dtReturn.NewRow();
                     foreach (DataColumn dcol in data.Columns)
                     {
-                        if (dcol.ColumnName.ToLower() != ivColumnName.ToLower() && (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString())) && (ignoreColumns == null || ignoreColumns.Length == 0 || !ignoreColumns.Contains(dcol.ColumnName)))
+                        if (dcol.ColumnName.ToLower() != ivColumnName.ToLower() && (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString())) && (ignoreColumns == null || ignoreColumns.Length == 0 || !ignoreColumns.Contains(dcol.ColumnName, StringComparer.OrdinalIgnoreCase)))
                         {
                             drowReturnTable[dcol.ColumnName] = AES.DecryptToType<string>(drow[dcol], key, drow[ivColumnName]);
                         }
@@ -127,7 +127,7 @@ namespace CORE.Encryption.Extensions
                     DataRow drowReturnTable = dtReturn.NewRow();
                     foreach (DataColumn dcol in data.Columns)
                     {
-                        if (dcol.ColumnName.ToLower() != ivColumnName.ToLower() && (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString())) && (onlyColumns.Contains(dcol.ColumnName)))
+                        if (dcol.ColumnName.ToLower() != ivColumnName.ToLower() && (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString())) && (onlyColumns.Contains(dcol.ColumnName, StringComparer.OrdinalIgnoreCase)))
                         {
                             drowReturnTable[dcol.ColumnName] = AES.DecryptToType<string>(drow[dcol], key, drow[ivColumnName]);
                         }
@@ -241,7 +241,7 @@ namespace CORE.Encryption.Extensions
                             drowReturnTable[dcol.ColumnName] = sNewIV;
                         }
                         //If Not DBNull or not empty string value, encrypt.
-                        else if (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString()) && (ignoreColumns == null || ignoreColumns.Length == 0 || !ignoreColumns.Contains(dcol.ColumnName)))
+                        else if (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString()) && (ignoreColumns == null || ignoreColumns.Length == 0 || !ignoreColumns.Contains(dcol.ColumnName, StringComparer.OrdinalIgnoreCase)))
                         {
                             drowReturnTable[dcol.ColumnName] = AES.EncryptToString(drow[dcol].ToString(), key, sNewIV);
                         }
@@ -302,7 +302,7 @@ namespace CORE.Encryption.Extensions
                             drowReturnTable[dcol.ColumnName] = sNewIV;
                         }
                         //If Not DBNull or not empty string value, encrypt.
-                        else if (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString()) && (onlyColumns.Contains(dcol.ColumnName)))
+                        else if (drow[dcol] != DBNull.Value && !string.IsNullOrWhiteSpace(drow[dcol].ToString()) && (onlyColumns.Contains(dcol.ColumnName, StringComparer.OrdinalIgnoreCase)))
                         {
                             drowReturnTable[dcol.ColumnName] = AES.EncryptToString(drow[dcol].ToString(), key, sNewIV);
                         }
