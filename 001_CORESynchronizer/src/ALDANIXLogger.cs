@@ -375,9 +375,10 @@ namespace CORE.Synchronizer
             this.CookieContainer = cookies;
         }
         /// <summary>
-        /// Copied to each request's Timeout, in milliseconds.
+        /// Copied to each request's Timeout, in milliseconds; 100 seconds, as for any WebRequest,
+        /// until set.
         /// </summary>
-        public int Timeout { get; set; }
+        public int Timeout { get; set; } = 100000;
         public CookieContainer CookieContainer { get; set; }
         protected override WebRequest GetWebRequest(Uri address)
         {

@@ -52,6 +52,8 @@ namespace CORE.Synchronizer
             foreach (var file in files)
             {
                 var jsonstring = LWP.Business.JSON.LoadFromFile<RunnerInfo>(file);
+                // An unreadable runner is left where it is and the others are still read.
+                if (jsonstring == null) continue;
                 jsonstring.FileLocation = file;
                 result.Add(jsonstring);
             }
@@ -159,15 +161,14 @@ namespace CORE.Synchronizer
                     $"Stack: JournalManager.GetStoredJournals";
                     StatusLogger.AddToSlack(ss);
                     // The unreadable file is renamed so that later passes do not pick it up again.
-                    File.Move(file, Path.ChangeExtension(file, ".ERROR"));
+                    File.Move(file, FreeErrorName(file));
                     continue;
                 }
                 journal.JournalFilePath = file;
                 result.Add(journal);
                 if (limit <= 0) continue;
-                // The check comes after the add, so with limit 5 up to 6 records are returned; a
-                // limit of zero or less reads every file.
-                if (result.Count > limit) break;
+                // At most limit records are returned; a limit of zero or less reads every file.
+                if (result.Count >= limit) break;
             }
             return result;
         }
@@ -181,6 +182,7 @@ namespace CORE.Synchronizer
             foreach (var file in files)
             {
                 var journal = LWP.Business.JSON.LoadFromFile<RepositoryItemKeyInfo>(file);
+                if (journal == null) continue;
                 journal.JournalFilePath = file;
                 result.Add(journal);
 
@@ -204,6 +206,17 @@ namespace CORE.Synchronizer
             File.Move(oldFileName, newFileName);
         }
 
+        /// <summary>
+        /// The ".ERROR" name for a file; when an earlier one has it, the file is numbered as
+        /// ArchiveJournal does, so that one is kept.
+        /// </summary>
+        static string FreeErrorName(string file)
+        {
+            string errorFile = Path.ChangeExtension(file, ".ERROR");
+            for (int i = 1; File.Exists(errorFile); i++) errorFile = Path.ChangeExtension(file, $"{i}.ERROR");
+            return errorFile;
+        }
+
         internal static JournalRecord GetNextJournal(string forClient)
         {
             string folder = System.IO.Path.Combine(Settings.JournalLocation, forClient);
@@ -221,7 +234,7 @@ namespace CORE.Synchronizer
                     $"Error: Could not deserialize the journal.\n" +
                     $"Stack: JournalManager.GetNextJournal";
                 StatusLogger.AddToSlack(ss);
-                File.Move(result, Path.ChangeExtension(result, ".ERROR"));
+                File.Move(result, FreeErrorName(result));
                 return null;
             }
             journal.JournalFilePath = result;

@@ -72,7 +72,9 @@ namespace CORE.Synchronizer {
 		public CORE.Support.CoreConnectionV8 Core { get { if ( this._core == null ) this.SpinUp(); return this._core; } }
 		CORE.Support.CoreConnectionV8 _core = null;
 
-		public CORE.Synchronizing.SynchronizeProcessInfo SyncInfo { get; set; }
+		// Each client is processed on its own task, so every thread keeps its own SyncInfo.
+		readonly ThreadLocal<CORE.Synchronizing.SynchronizeProcessInfo> _syncInfo = new ThreadLocal<CORE.Synchronizing.SynchronizeProcessInfo>();
+		public CORE.Synchronizing.SynchronizeProcessInfo SyncInfo { get { return _syncInfo.Value; } set { _syncInfo.Value = value; } }
 
 		public CORE.Synchronizing.SynchronizerSettings Settings { get { if ( this._settings == null ) this.SpinUp();  return this._settings; } }
 
@@ -261,13 +263,16 @@ namespace CORE.Synchronizer {
 			Journalize = new JournalManager( this.Settings );
 			_core = new CORE.Support.CoreConnectionV8(
 				this.Settings.CoreAPILocation , this.Settings.CoreUser , this.Settings.CorePass , false , this.Settings.UseProxy );
-			// If the connector library fails to load, _core stays as the instance that failed to
-			// cast or set up. The cast yields null when CreateInstance finds no type.
+			// If the connector library fails to load, cast, or has no such type, _core stays the
+			// connection built above; a connector whose Setup fails is still used.
 			if ( this.Settings.CoreConnector != null ) {
 				try {
 					string libFile = this.Settings.CoreConnector.LibraryFile;
 					Assembly mAssem = Assembly.LoadFrom( libFile );
-					_core = ( CORE.Support.CoreConnectionV8 )mAssem.CreateInstance( this.Settings.CoreConnector.Namespace );
+					var connector = ( CORE.Support.CoreConnectionV8 )mAssem.CreateInstance( this.Settings.CoreConnector.Namespace );
+					if ( connector == null )
+						throw new Exception( "Could not load the Core Connector Namespace: " + this.Settings.CoreConnector.Namespace );
+					_core = connector;
 					_core.Setup( this.Settings.CoreAPILocation , this.Settings.CoreUser , this.Settings.CorePass , false , this.Settings.UseProxy );
 
 				} catch ( Exception ex ) {
@@ -373,7 +378,6 @@ namespace CORE.Synchronizer {
 
 				List<JournalRecord> journals = this.Core.GetServiceJournals( this.Settings.NumberToSyncAtOneTime );
 				foreach ( var journal in journals ) {
-					availableForProcessing = true;
 					journal.From = this.CoreName;
 					journal.SyncAttempts = 0;
 					//priorities
@@ -382,11 +386,13 @@ namespace CORE.Synchronizer {
 					else
 						journal.Priority = 800;
 
-					// An entry is forwarded to clients only after core confirms it archived it.
-					// Otherwise it is skipped, and core can offer it again on the next pull.
+					// An entry is forwarded to clients, and counts as work, only after core
+					// confirms it archived it. Otherwise it is skipped, and core can offer it again
+					// on the next pull.
 					if ( !this.Core.ArchiveJournal( journal.JournalRecordKey ) ) {
 						continue;
 					}
+					availableForProcessing = true;
 					JournalManager.DistributJournalToOtherClients( journal );
 					journalsAdded++;
 					SyncStatus.LogEvent( "Received [" + journal.Title + "]" , false );
@@ -484,10 +490,14 @@ namespace CORE.Synchronizer {
 		#region CLEAN UP
 		internal void CleanUp() {
 			SyncStatus.BeginBranch( "CleanUp" );
-			if ( !this.Settings.EnabledSteps.DoCleanUp )
-				return;
-			Core.TellCoreToCleanUp();
-			this.RunCleanUpOnClients();
+			try {
+				if ( !this.Settings.EnabledSteps.DoCleanUp )
+					return;
+				Core.TellCoreToCleanUp();
+				this.RunCleanUpOnClients();
+			} finally {
+				SyncStatus.EndBranch( "CleanUp" );
+			}
 		}
 		#endregion
 
@@ -524,10 +534,14 @@ namespace CORE.Synchronizer {
 					}
 
 
-					// The indexer throws KeyNotFoundException if the entry came from a name that
-					// is not a loaded client. That happens before the inner try, so it ends the
-					// whole drain loop.
-					IClientSynchronizer client = this.ClientSynchronizers[ journal.From ];
+					// An entry from a name that is not a loaded client is skipped like one from an
+					// offline client, so the rest of the queue is still drained.
+					if ( !this.ClientSynchronizers.TryGetValue( journal.From , out IClientSynchronizer client ) ) {
+						SyncStatus.LogEvent( "ERROR: Client [" + journal.From + "] is not loaded! " , false );
+						journal.LastError = journal.From + " is not loaded!";
+						JournalManager.SkipJournal( journal );
+						continue;
+					}
 					if ( !this.IsClientOnLine( journal.From , client ) ) {
 						SyncStatus.LogEvent( "ERROR: Client [" + journal.From + "] is Offline! " , false );
 						journal.LastError = journal.From + " is Offline!";
@@ -582,16 +596,16 @@ namespace CORE.Synchronizer {
 						}
 
 						//add the web clientkey or id when necessary
-						if ( !string.IsNullOrEmpty( src.Get( "key" ).Value<string>().Trim() ) )
+						if ( !string.IsNullOrEmpty( src.Get( "key" )?.Value<string>()?.Trim() ) )
 							updatedItem.Set( "key" , src.Get( "key" ) );
 
-						if ( !string.IsNullOrEmpty( src.Get( "id" ).Value<string>().Trim() ) )
+						if ( !string.IsNullOrEmpty( src.Get( "id" )?.Value<string>()?.Trim() ) )
 							updatedItem.Set("id" , src.Get("id"));
 						
-						if (!string.IsNullOrEmpty(src.Get("clientKey").Value<string>().Trim()))
+						if (!string.IsNullOrEmpty(src.Get("clientKey")?.Value<string>()?.Trim()))
 							updatedItem.Set("clientKey" , src.Get("clientKey"));
 
-						if ( !string.IsNullOrEmpty( src.Get( "creationDate" ).Value<string>().Trim() ) )
+						if ( !string.IsNullOrEmpty( src.Get( "creationDate" )?.Value<string>()?.Trim() ) )
 							updatedItem.Set( "creationDate" , src.Get( "creationDate" ) );
 
 						// Errors and comments from core are kept only when the client returned an
@@ -679,10 +693,11 @@ namespace CORE.Synchronizer {
 					var runners = JournalManager.GetMethodRunners( clientName );
 					foreach ( var runner in runners ) {
 						SyncStatus.LogEvent( "[" + clientName + "] Processing RUNNER! "+ runner.MethodName + " ", false);
-						// A runner addressed to another client is archived. It is still run
-						// against this client.
-						if ( runner.ClientName != clientName )
+						// A runner addressed to another client is archived and not run here.
+						if ( runner.ClientName != clientName ) {
 							JournalManager.ArchiveRunner( runner );
+							continue;
+						}
 
 						// RunMethod only starts a task and returns at once, so the archive on the
 						// next line runs before the runner has finished.
@@ -757,6 +772,8 @@ namespace CORE.Synchronizer {
 			var title = journal.Title ?? "";
 			SyncStatus.LogEvent( "Journal asking to Delete an Item: " + title , false );
 			journal.To = clientName;
+			// The error handler reads SyncInfo, so this journal gets its own.
+			SyncInfo = new SynchronizeProcessInfo( journal ) { From = journal.From , FromRepo = journal.RepoName , To = clientName };
 			var key = journal.GetKey( clientName );
 			if ( !string.IsNullOrEmpty( key ) )
 				client.DeleteItem( journal.RepoName , key );
@@ -814,10 +831,9 @@ namespace CORE.Synchronizer {
 				retVal = client.UpdateItem( journal.RepoName , clientKey , srcJson );
 			}
 
-			// A failure with no error message is not thrown. It is treated as success and falls
-			// through to the key checks.
-			if ( !retVal.Compete && !string.IsNullOrEmpty( retVal.ErrorMessage ) )
-				throw new Exception( retVal.ErrorMessage );
+			// A failure is thrown, also when the client gave no error message.
+			if ( !retVal.Compete )
+				throw new Exception( retVal.ErrorMessage ?? "[" + clientName + "] did not complete the change." );
 
 			var newClientKey = retVal.UniqueId;
 			SyncInfo.ClientKey = newClientKey;
@@ -906,10 +922,10 @@ namespace CORE.Synchronizer {
 				messages.Add( this.SyncInfo.Stack );
 
 				var infoFile = System.IO.Path.ChangeExtension( journal.JournalFilePath , ".ERRORINFO" );
-				// These run on background tasks and read the shared SyncInfo, which another
-				// journal may already have replaced.
-				Task.Run( () => JSON.DumpToFile( infoFile , SyncInfo ) );
-				Task.Run( () => SendErrorToSupport( this.SyncInfo.Subject , messages , (IClientSynchronizer)null , true ) );
+				// These run on background tasks, so they are handed this journal's SyncInfo.
+				var syncInfo = this.SyncInfo;
+				Task.Run( () => JSON.DumpToFile( infoFile , syncInfo ) );
+				Task.Run( () => SendErrorToSupport( syncInfo.Subject , messages , (IClientSynchronizer)null , true ) );
 			} else {
 				JournalManager.SkipJournal( journal );
 			}
@@ -1005,7 +1021,9 @@ namespace CORE.Synchronizer {
 		}
 
 		void NotifyOffline( string name , Exception ex , IClientSynchronizer sync = null ) {
-			var found = this.NotifiedSystems.FirstOrDefault( x => x.Name == name );
+			// Client tasks run in parallel, so the list is only touched under its lock.
+			OffLineSystems found;
+			lock ( this.NotifiedSystems ) found = this.NotifiedSystems.FirstOrDefault( x => x.Name == name );
 			string message = string.Empty;
 			if ( found != null ) {
 				// Minutes offline, rounded, counted from StartedStamp.
@@ -1020,7 +1038,7 @@ namespace CORE.Synchronizer {
 				message = String.Format( "[{0}] is still OFFLINE! Been offline for {1} minutes. \n \n Error: \n {2} " , name , tHour , ex.Message );
 			} else {
 				found = OffLineSystems.Add( name );
-				this.NotifiedSystems.Add( found );
+				lock ( this.NotifiedSystems ) this.NotifiedSystems.Add( found );
 				message = name + " is OFFLINE! \n Error: " + ex.Message;
 			}
 
@@ -1039,7 +1057,8 @@ namespace CORE.Synchronizer {
 		}
 
 		internal void ResetOffline( string name , IClientSynchronizer sync = null ) {
-			var found = this.NotifiedSystems.FirstOrDefault( x => x.Name == name );
+			OffLineSystems found;
+			lock ( this.NotifiedSystems ) found = this.NotifiedSystems.FirstOrDefault( x => x.Name == name );
 			if ( found == null )
 				return;
 
@@ -1053,7 +1072,7 @@ namespace CORE.Synchronizer {
 			};
 			this.SendErrorToSupport( name + ": back ONLINE!" , messages , sync , true );
 
-			this.NotifiedSystems.Remove( found );
+			lock ( this.NotifiedSystems ) this.NotifiedSystems.Remove( found );
 		}
 
 		bool IsClientOnLine( string clientName , IClientSynchronizer sync ) {
@@ -1267,8 +1286,8 @@ namespace CORE.Synchronizer {
 		}
 
 		public void ScheduleAction( Action action , DateTime executionTime ) {
-			// A time in the past gives a negative delay. Task.Delay throws for any value below -1.
-			var afterSleepTask = Task.Delay( ( int )( executionTime.Subtract( DateTime.Now ).TotalMilliseconds ) );
+			// A time already passed runs the action at once.
+			var afterSleepTask = Task.Delay( Math.Max( 0 , ( int )( executionTime.Subtract( DateTime.Now ).TotalMilliseconds ) ) );
 			afterSleepTask.ContinueWith( _ => action() );
 		}
 		#endregion

@@ -48,7 +48,8 @@ namespace CORE.Synchronizer
                 NotifyFilter = NotifyFilters.LastWrite,
                 Filter = "*.*"
             };
-            // Changed is raised on a thread-pool thread, not the UI thread.
+            // Changed is raised on a thread-pool thread, not the UI thread; OnChanged moves the
+            // kill onto the UI thread.
             watcher.Changed += new FileSystemEventHandler(OnChanged);
             watcher.EnableRaisingEvents = true;
         }
@@ -74,9 +75,9 @@ namespace CORE.Synchronizer
             {
                 this.ButtonStartProcessor_Click(null, null);
 
-                // The window is hidden right after starting, so the status labels are not seen in
-                // autorun mode.
-                this.Visible = false;
+                // The window is hidden once it has been shown, since Show would undo a hide done
+                // during Load, so the status labels are not seen in autorun mode.
+                this.BeginInvoke(new MethodInvoker(this.Hide));
             }
             else
             {
@@ -98,6 +99,12 @@ namespace CORE.Synchronizer
             // The name is matched ignoring case, so "KILL.NOW" also triggers shutdown.
             if (String.Equals(e.Name, "kill.now", StringComparison.OrdinalIgnoreCase))
             {
+                // The timer and Close belong to the UI thread, so the kill runs there.
+                if (this.InvokeRequired)
+                {
+                    this.BeginInvoke(new FileSystemEventHandler(OnChanged), sender, e);
+                    return;
+                }
                 try
                 {
                     // The timer is armed first as a fallback that exits after 5 seconds if the

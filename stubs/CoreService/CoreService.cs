@@ -239,7 +239,7 @@ namespace Stubs.CoreService
         private JObject GetOrNewByClientKey(ClientKeyRequest request)
         {
             var found = Records(request.RepositoryName).FirstOrDefault(r => string.Equals(ClientKeyOf(r, request.ClientName), request.ClientKey));
-            return found ?? new JObject() { ["key"] = "", ["id"] = "", ["clientKey"] = "", ["creationDate"] = "", ["errors"] = new JArray() };
+            return found ?? new JObject() { ["errors"] = new JArray() };
         }
 
         private static string ClientKeyOf(JObject record, string clientName)

@@ -141,7 +141,7 @@ namespace CORE.Tests
         }
 
         [Fact]
-        public void S16_Core_json_files_add_synchronizers_and_a_repeated_name_is_left_out()
+        public void S16_Core_json_files_add_synchronizers_a_repeated_name_is_left_out_and_an_unknown_connector_keeps_the_built_in_one()
         {
             var extra = Path.Combine(AppFolder, "extra.CORE.json");
             var library = Path.Combine(AppFolder, "ClientSystem.dll");
@@ -150,13 +150,23 @@ namespace CORE.Tests
                 Synchronizers = new[] { "ClientC", "ClientA" }.Select(name => new BusinessSetting()
                     { Name = name, LibraryFile = library, Namespace = "Stubs.ClientSystem.FileClientSynchronizer" }).ToList()
             });
+            var settingsFile = Path.Combine(AppFolder, "CORE.Synchronizer.Settings.Json");
+            var original = File.ReadAllText(settingsFile);
             try
             {
                 Assert.Equal(new[] { "ClientA", "ClientB", "ClientC" }, new Processor().ClientSynchronizers.Keys.ToArray());
+
+                var settings = JSON.Deserialize<SynchronizerSettings>(original);
+                settings.CoreConnector = new BusinessSetting() { LibraryFile = library, Namespace = "Stubs.ClientSystem.NoSuchConnector" };
+                JSON.DumpToFile(settingsFile, settings);
+                var processor = new Processor();
+                Assert.True(processor.IsCoreOnline());
+                Assert.Equal(3, processor.ClientSynchronizers.Count);
             }
             finally
             {
                 File.Delete(extra);
+                File.WriteAllText(settingsFile, original);
             }
         }
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using CORE.Synchronizer;
 using CORE.Synchronizing;
 using LWP.Business;
@@ -14,28 +15,32 @@ using static CORE.Tests.StandIns;
 namespace CORE.Tests
 {
     /// <summary>
-    /// Passes every call on to a loaded client, but throws the given message from one member.
+    /// Passes every call on to a loaded client, but throws the given message from one member, after
+    /// running the given action; with no message that member is passed on too.
     /// </summary>
     public class FailingClient : RealProxy
     {
         private readonly IClientSynchronizer _inner;
         private readonly string _member;
         private readonly string _message;
+        private readonly Action _before;
 
-        private FailingClient(IClientSynchronizer inner, string member, string message) : base(typeof(IClientSynchronizer))
+        private FailingClient(IClientSynchronizer inner, string member, string message, Action before) : base(typeof(IClientSynchronizer))
         {
             _inner = inner;
             _member = member;
             _message = message;
+            _before = before;
         }
 
-        public static IClientSynchronizer Wrap(IClientSynchronizer inner, string member, string message) =>
-            (IClientSynchronizer)new FailingClient(inner, member, message).GetTransparentProxy();
+        public static IClientSynchronizer Wrap(IClientSynchronizer inner, string member, string message, Action before = null) =>
+            (IClientSynchronizer)new FailingClient(inner, member, message, before).GetTransparentProxy();
 
         public override IMessage Invoke(IMessage msg)
         {
             var call = (IMethodCallMessage)msg;
-            if (call.MethodName == _member) return new ReturnMessage(new Exception(_message), call);
+            if (call.MethodName == _member) _before?.Invoke();
+            if (call.MethodName == _member && _message != null) return new ReturnMessage(new Exception(_message), call);
             try
             {
                 return new ReturnMessage(call.MethodBase.Invoke(_inner, call.Args), null, 0, call.LogicalCallContext, call);
@@ -122,6 +127,40 @@ namespace CORE.Tests
         }
 
         [Fact]
+        public void A_core_delete_failing_on_a_client_is_set_aside_at_its_third_attempt()
+        {
+            var processor = new Processor();
+            processor.ClientSynchronizers["ClientB"] = FailingClient.Wrap(processor.ClientSynchronizers["ClientB"], "DeleteItem", "cannot delete");
+            var delete = new JournalRecord() { RepoName = "Patient", CoreKey = "k1", CrudAction = "delete", SyncAttempts = 2 };
+            delete.SetKey("ClientB", "b1");
+            JSON.DumpToFile(Path.Combine(Journals, "ClientB", "delete.Journal"), delete);
+
+            processor.ProcessClientJournals();
+            Assert.Equal(3, Only(Path.Combine(Journals, "ClientB"), "*.ERROR").SyncAttempts);
+            Assert.True(Mailed("errors@sync.example", "Error Synchronizing to ClientB"));
+        }
+
+        [Fact]
+        public void A_client_failing_while_another_client_works_reports_its_own_change()
+        {
+            var processor = new Processor();
+            processor.Core.Upsert<JObject>("Patient", new JObject() { ["name"] = "Ann" }, true);
+            processor.RetrieveJournalsFromService();
+            var queued = Files(Path.Combine(Journals, "ClientA"), "*.Journal").Single();
+            var journal = JSON.LoadFromFile<JournalRecord>(queued);
+            journal.SyncAttempts = 2;
+            JSON.DumpToFile(queued, journal);
+            var clientBAdding = new ManualResetEvent(false);
+            processor.ClientSynchronizers["ClientB"] = FailingClient.Wrap(processor.ClientSynchronizers["ClientB"], "AddNewItem", null, () => clientBAdding.Set());
+            processor.ClientSynchronizers["ClientA"] = FailingClient.Wrap(processor.ClientSynchronizers["ClientA"], "AddNewItem", "client add failed", () => clientBAdding.WaitOne(10000));
+
+            processor.ProcessClientJournals();
+            var info = JObject.Parse(File.ReadAllText(Files(Path.Combine(Journals, "ClientA"), "*.ERRORINFO").Single()));
+            Assert.Equal("ClientA", (string)info["to"]);
+            Assert.True(Mailed("errors@sync.example", "Error Synchronizing to ClientA"));
+        }
+
+        [Fact]
         public void An_offline_client_has_its_changes_skipped_with_one_notice_and_a_back_online_notice()
         {
             var processor = new Processor();
@@ -168,19 +207,29 @@ namespace CORE.Tests
         }
 
         [Fact]
-        public void An_unreadable_journal_is_set_aside_and_reported_and_the_rest_is_processed()
+        public void Unreadable_files_and_changes_from_unknown_clients_are_set_aside_and_the_rest_is_processed()
         {
             var processor = new Processor();
             ClientChange("ClientA", "Patient", "a1", new { name = "Ann" });
             processor.RetrieveJournalsFromClients();
             File.WriteAllText(Path.Combine(CoreQueue, "000-broken.Journal"), "");
+            JSON.DumpToFile(Path.Combine(CoreQueue, "000-unknown.Journal"), new JournalRecord() { From = "ClientZ", RepoName = "Patient", ItemLocation = "Patient", ItemKey = "z1" });
 
             processor.ProcessCoreJournals();
             processor.ProcessCoreJournals();
             Assert.True(File.Exists(Path.Combine(CoreQueue, "000-broken.ERROR")));
             Assert.Single(Files(CoreQueue, "*.Synced"));
+            Assert.Equal("ClientZ is not loaded!", Only(CoreQueue, "*.Issue").LastError);
             var log = Path.Combine(CoreData, "slack.log");
-            CoreJobsTests.WaitFor(() => File.ReadAllText(log).Contains("000-broken.Journal"));
+            CoreJobsTests.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("000-broken.Journal"));
+
+            File.WriteAllText(Path.Combine(CoreQueue, "000-broken.Journal"), "");
+            processor.ProcessCoreJournals();
+            Assert.True(File.Exists(Path.Combine(CoreQueue, "000-broken.1.ERROR")));
+
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Journals, "ClientA")).FullName, "bad.Runner"), "");
+            processor.ProcessClientJournals();
+            Assert.Equal("Ann", (string)ClientRecord("ClientB", "Patient", ClientRecordKeys("ClientB", "Patient").Single())["name"]);
         }
     }
 }

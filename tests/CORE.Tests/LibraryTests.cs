@@ -132,12 +132,13 @@ namespace CORE.Tests
         [Fact]
         public void L5_SafeConnector_sends_the_session_and_reads_json()
         {
-            using (var listener = new Listener(200))
+            using (var listener = new Listener(200, 200))
             using (var connector = new SafeConnector("sid|abc", listener.Url))
             {
                 var result = connector.PostAsync<BusinessSetting>("api/x", new { a = 1 }).Result;
                 Assert.Equal("ok", result.Name);
                 Assert.Contains("sid=abc", listener.Cookies[0]);
+                Assert.Contains("ok", new CORE.Synchronizer.WebClientEx().DownloadString(listener.Url));
             }
         }
 
