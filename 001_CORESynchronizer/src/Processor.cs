@@ -699,8 +699,8 @@ namespace CORE.Synchronizer {
 							continue;
 						}
 
-						// RunMethod only starts a task and returns at once, so the archive on the
-						// next line runs before the runner has finished.
+						// RunMethod waits for its runner, which archives itself; the archive on the
+						// next line then finds nothing left to move.
 						this.RunMethod( sync , runner );
 						JournalManager.ArchiveRunner( runner );
 
@@ -765,6 +765,7 @@ namespace CORE.Synchronizer {
 			};
 
 			var retval =  Task.Run<bool>( () => func.Invoke(clientSync, runner));
+			retval.Wait();
 
 		}
 

@@ -102,7 +102,7 @@ namespace CORE.Tests
             processor.RetrieveJournalsFromService();
             processor.ProcessClientJournals();
             Assert.Empty(ClientRecordKeys("ClientB", "Patient"));
-            CoreJobsTests.WaitFor(() => Directory.Exists(Path.Combine(Clients, "ClientB", "queue")));
+            Assert.True(Directory.Exists(Path.Combine(Clients, "ClientB", "queue")));
             Assert.Empty(Files(Path.Combine(Journals, "ClientB"), "*.Runner"));
         }
 
