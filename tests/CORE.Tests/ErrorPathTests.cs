@@ -101,6 +101,7 @@ namespace CORE.Tests
             processor.ProcessCoreJournals();
             Assert.Equal(2, Files(CoreQueue, "*.ERROR").Length);
             Assert.Empty(Files(CoreQueue, "*.Issue"));
+            CoreJobsTests.WaitFor(() => Files(CoreQueue, "*.ERRORINFO").Length == 2 && Outbox().Count(mail => (string)mail["toEmail"] == "errors@sync.example") == 2);
         }
 
         [Fact]

@@ -81,12 +81,15 @@ namespace CORE.Tests
 
         /// <summary>
         /// Empties core's data, the journal queues and the client systems, and makes the two
-        /// client folders again.
+        /// client folders again. A folder that an earlier test's background task still writes to
+        /// is tried again.
         /// </summary>
         public void Reset()
         {
             foreach (var folder in new[] { Journals, Clients, Path.Combine(CoreData, "records"), Path.Combine(CoreData, "journals"), Path.Combine(CoreData, "runners"), Path.Combine(CoreData, "outbox"), Path.Combine(CoreData, "notifications") })
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                for (var tries = 1; Directory.Exists(folder); tries++)
+                    try { Directory.Delete(folder, true); }
+                    catch (IOException) when (tries < 50) { System.Threading.Thread.Sleep(100); }
             foreach (var client in new[] { "ClientA", "ClientB" })
                 JSON.DumpToFile(Path.Combine(Clients, client, "settings.json"), new { supportEmailAddress = client.ToLower() + "@support.example" });
             File.Delete(Path.Combine(AppFolder, ServiceCode + "_Globals.json"));
