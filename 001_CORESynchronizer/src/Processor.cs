@@ -699,10 +699,8 @@ namespace CORE.Synchronizer {
 							continue;
 						}
 
-						// RunMethod waits for its runner, which archives itself; the archive on the
-						// next line then finds nothing left to move.
+						// RunMethod waits for its runner, which archives itself.
 						this.RunMethod( sync , runner );
-						JournalManager.ArchiveRunner( runner );
 
 					}
 
