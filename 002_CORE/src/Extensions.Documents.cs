@@ -52,8 +52,7 @@ namespace LWP.Business
             if (!Directory.Exists(path))
                 Directory.CreateDirectory(path);
 
-            var Results = Serialize(storeObject);
-            File.WriteAllText(filePath, Results);
+            File.WriteAllText(filePath, Serialize(storeObject));
         }
 
         public static T LoadFromFile<T>(string filePath)
@@ -61,16 +60,12 @@ namespace LWP.Business
             if (!filePath.Contains("\\"))
                 filePath = Path.Combine(CurrentAppPath, filePath);
 
-            var path = filePath;
             // A missing file gives default(T), which is null for reference types, rather than an
             // exception.
-            if (!File.Exists(path))
+            if (!File.Exists(filePath))
                 return default(T);
 
-            string data = File.ReadAllText(path);
-            T storeObject = Deserialize<T>(data);
-
-            return storeObject;
+            return Deserialize<T>(File.ReadAllText(filePath));
         }
 
         public static void DeleteFile(string filePath)
@@ -142,8 +137,7 @@ namespace LWP.Business
             if(typeof(T) == typeof(JObject))
                 return DeserializeToCamelCase<T>(json);
 
-            var results = JsonConvert.DeserializeObject<T>(json, JSON.SerializerSettings);
-            return results;
+            return JsonConvert.DeserializeObject<T>(json, JSON.SerializerSettings);
         }
 
         public static T DeserializeToCamelCase<T>(string dataString)
@@ -152,8 +146,7 @@ namespace LWP.Business
             // leading whitespace are deserialized as they are.
             if (!dataString.StartsWith("{"))
             {
-                var xx = JsonConvert.DeserializeObject<T>(dataString, JSON.SerializerSettings);
-                return xx;
+                return JsonConvert.DeserializeObject<T>(dataString, JSON.SerializerSettings);
             }
 
             var jsonObj =   JObject.Parse(dataString);
@@ -166,17 +159,14 @@ namespace LWP.Business
 
         public static string Serialize(object objToSerialize)
         {
-            var xx = JsonConvert.SerializeObject(objToSerialize, SerializerSettings);
-
-            return xx;
+            return JsonConvert.SerializeObject(objToSerialize, SerializerSettings);
         }
 
         public static object DeserializeJson(string jsonText)
         {
             // Uses JsonConvert's default settings, so the result depends on whether
             // SetupDefaultJsonSettings has run.
-            var cept = JsonConvert.DeserializeObject(jsonText);
-            return cept;
+            return JsonConvert.DeserializeObject(jsonText);
         }
 
         public static TCloneObjectType CloneAs<TCloneObjectType>(object cloneObject)

@@ -33,10 +33,8 @@ namespace CORE
         /// <returns>   A JToken. </returns>
         public static JToken Get(this JObject jo, string propertyName)
         {
-            var property = string.Empty;
             if (jo.ContainsKey(propertyName))
             {
-                property = propertyName;
                 return jo[propertyName];
             }
 
@@ -45,20 +43,16 @@ namespace CORE
 
             if (jo.ContainsKey(newName))
             {
-                property = newName;
                 return jo[newName];
             }
 
             newName = ToTitleCase(propertyName);
             if (jo.ContainsKey(newName))
             {
-                property = newName;
                 return jo[newName];
             }
             else
             {
-                property = propertyName;
-
                 return null;
             }
         }
@@ -72,10 +66,8 @@ namespace CORE
         /// <param name="value">        The value. </param>
         public static void Set(this JObject jo, string propertyName, JToken value)
         {
-            var property = string.Empty;
             if (jo.ContainsKey(propertyName))
             {
-                property = propertyName;
                 jo[propertyName] = value;
                 return;
             }
@@ -84,7 +76,6 @@ namespace CORE
 
             if (jo.ContainsKey(newName))
             {
-                property = newName;
                 jo[newName] = value;
                 return;
             }
@@ -92,7 +83,6 @@ namespace CORE
             newName = ToTitleCase(propertyName);
             if (jo.ContainsKey(newName))
             {
-                property = newName;
                 jo[newName] = value;
                 return;
             }
@@ -123,10 +113,10 @@ namespace CORE
         {
             // Uses the thread's current culture, so results can differ between machines with
             // different culture settings.
-            var tConverter = Thread.CurrentThread.CurrentCulture.TextInfo;
+            var textInfo = Thread.CurrentThread.CurrentCulture.TextInfo;
             // The text is lowered first so words already in capitals are also title-cased: "JOHN
             // SMITH" becomes "John Smith".
-            return tConverter.ToTitleCase(text.ToLower());
+            return textInfo.ToTitleCase(text.ToLower());
         }
 
         /// <summary>
@@ -191,9 +181,7 @@ namespace CORE
                 // Local or unspecified kinds are first taken to UTC on this machine's zone. For
                 // example, 12:00 UTC with an offset of "+02:00" gives 14:00.
                 var universalDateTime = dateTime.ToUniversalTime();
-                var localDateTime = universalDateTime + userOffset.Offset;
-
-                return localDateTime;
+                return universalDateTime + userOffset.Offset;
             }
             catch (Exception ex)
             {
@@ -226,9 +214,7 @@ namespace CORE
                 // A date of unspecified kind is the user's own time, so this machine's zone is not
                 // applied to it.
                 var universalDateTime = dateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(dateTime, DateTimeKind.Utc) : dateTime.ToUniversalTime();
-                var localDateTime = universalDateTime - userOffset.Offset;
-
-                return localDateTime;
+                return universalDateTime - userOffset.Offset;
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace CORE.Encryption
                 if (value.StartsWith("!"))
                 {
                     UTF8Encoding enc = new UTF8Encoding();
-                    string[] invalues = value.Split(Convert.ToChar("!"));
+                    string[] invalues = value.Split('!');
                     int loadfrom = -1;
                     int max = invalues.Length - 1;
                     int ccount = -1;
@@ -43,7 +43,7 @@ namespace CORE.Encryption
                     {
                         ccount++;
                         if (invalues[i] == string.Empty) { continue; }
-                        decodedBytes.Add(Convert.ToByte(Convert.ToInt32(Convert.ToInt32(invalues[i]) - encoder[loadfrom + ccount])));
+                        decodedBytes.Add(Convert.ToByte(Convert.ToInt32(invalues[i]) - encoder[loadfrom + ccount]));
                     }
                     unencoded = enc.GetString(decodedBytes.ToArray());
                 }
@@ -73,7 +73,6 @@ namespace CORE.Encryption
             if (value == string.Empty) { return string.Empty; }
             UTF8Encoding enc = new UTF8Encoding();
             Byte[] bytes = enc.GetBytes(value);
-            System.Security.Cryptography.RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create();
             //--- make delay for correct random seed
             Thread.Sleep(1);
             int loadfrom = Next(0, 99);

@@ -17,7 +17,7 @@ namespace CORE.Support
         {
             get
             {
-                return Path.Combine(AppPath());
+                return AppPath();
             }
         }
 

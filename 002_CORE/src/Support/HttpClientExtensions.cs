@@ -31,8 +31,7 @@ namespace CORE.Support
 
         public static async Task<T> ReadAsAsync<T>(this HttpContent content)
         {
-            var x = JSON.Deserialize<T>(await content.ReadAsStringAsync());
-            return x;
+            return JSON.Deserialize<T>(await content.ReadAsStringAsync());
         }
     }
 }
