@@ -37,11 +37,11 @@ namespace CORE.Exceptions {
         /// the text.
         /// </summary>
         public static ClientException Fill(string clientName, string message, string errorMessage) {
-            var stck = new List<string>();
-            stck.Add("From:    " + clientName);
-            stck.Add("Message: " + message);
-            stck.Add("Error:   " + errorMessage);
-            return new ClientException(string.Join("\n", stck.ToArray()));
+            var lines = new List<string>();
+            lines.Add("From:    " + clientName);
+            lines.Add("Message: " + message);
+            lines.Add("Error:   " + errorMessage);
+            return new ClientException(string.Join("\n", lines.ToArray()));
         }
     }
 }

@@ -41,8 +41,8 @@ namespace CORE.Repositories
         /// types, e.g. an int 5 returns as a long 5.
         /// </summary>
         public QueryInfo Clone() {
-            var p = JsonConvert.SerializeObject(this);
-            return JsonConvert.DeserializeObject<QueryInfo>(p);
+            var json = JsonConvert.SerializeObject(this);
+            return JsonConvert.DeserializeObject<QueryInfo>(json);
         }
     }
 }

@@ -36,15 +36,15 @@ namespace CORE.Support
         /// </summary>
         private readonly bool UseProxy;
 
-        public SafeConnector(string sessionInfo, string baseUrl, TimeSpan? timeout = null, bool useHanderJson = false )
+        public SafeConnector(string sessionInfo, string baseUrl, TimeSpan? timeout = null, bool useProxy = false )
         {
             // sessionInfo is read as "name|value": "sid|abc" gives cookie name sid and value abc.
             // Only the first two parts are used, and without a pipe no cookie is sent.
             if( !String.IsNullOrEmpty( sessionInfo ) && sessionInfo.Contains("|") )
             {
-                var x = sessionInfo.Split('|');
-                _sessionId = x[1];
-                _cookieName = x[0];
+                var parts = sessionInfo.Split('|');
+                _sessionId = parts[1];
+                _cookieName = parts[0];
             }
 
             // The trailing slash matters for relative request URIs: with base path /api, "items"
@@ -53,7 +53,7 @@ namespace CORE.Support
             _baseUrl = NormalizeBaseUrl(baseUrl);
             _timeout = timeout ?? TimeSpan.FromSeconds(90);
 
-            UseProxy = useHanderJson;
+            UseProxy = useProxy;
         }
 
         /// <summary>
@@ -265,7 +265,6 @@ namespace CORE.Support
             }
 
             _httpClientHandler.CookieContainer = cc;
-            var okIDoNothing= JSON.Serialize(_httpClientHandler);
 
             // The cookie is scoped to the base URL's host and path, so new Uri needs an absolute
             // base URL here.
@@ -330,7 +329,7 @@ namespace CORE.Support
                 Policy
                     .Handle<HttpRequestException>()
                     .Or<TaskCanceledException>(ex => !cancellationToken.IsCancellationRequested)
-                    .OrResult<HttpResponseMessage>(x => !((int)x.StatusCode==409 || x.IsSuccessStatusCode))
+                    .OrResult<HttpResponseMessage>(x => !(x.StatusCode == HttpStatusCode.Conflict || x.IsSuccessStatusCode))
                     .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(3, retryAttempt)))
                     .ExecuteAsync(token => base.SendAsync(request, token), cancellationToken);
         }

@@ -30,51 +30,51 @@ namespace CORE.Synchronizing
         /// </summary>
         public static RunnerInfo CreatePONumberFix()
         {
-            var x = new RunnerInfo();
-            x.ClientName = "ZalnoDex";
-            x.MethodName = "FixJobPurchaseOrder";
-            return x;
+            var runner = new RunnerInfo();
+            runner.ClientName = "ZalnoDex";
+            runner.MethodName = "FixJobPurchaseOrder";
+            return runner;
         }
 
         public static RunnerInfo CreateActiveFacilityReportsNeverNew()
         {
-            var x = new RunnerInfo();
-            x.ClientName = "ZalnoDex";
-            x.MethodName = "ActiveFacilityReportsNeverNew";
-            return x;
+            var runner = new RunnerInfo();
+            runner.ClientName = "ZalnoDex";
+            runner.MethodName = "ActiveFacilityReportsNeverNew";
+            return runner;
         }
 
         public static RunnerInfo CreateZipCodePropertyGrab()
         {
-            var x = new RunnerInfo();
-            x.ClientName = "MiriVex";
-            x.MethodName = "GetPropertiesInZipCode";
+            var runner = new RunnerInfo();
+            runner.ClientName = "MiriVex";
+            runner.MethodName = "GetPropertiesInZipCode";
             // The seven codes are added as strings in this order, so a runner reading Parameters
             // finds string values at indexes 0 to 6.
-            x.Parameters.Add( "37757" );
-            x.Parameters.Add( "37901" );
-            x.Parameters.Add( "37917" );
-            x.Parameters.Add( "37916" );
-            x.Parameters.Add( "37912" );
-            x.Parameters.Add( "37996" );
-            x.Parameters.Add( "37915" );
-            return x;
+            runner.Parameters.Add( "37757" );
+            runner.Parameters.Add( "37901" );
+            runner.Parameters.Add( "37917" );
+            runner.Parameters.Add( "37916" );
+            runner.Parameters.Add( "37912" );
+            runner.Parameters.Add( "37996" );
+            runner.Parameters.Add( "37915" );
+            return runner;
         }
 
         public static RunnerInfo CreateZipCodeSync()
         {
-            var x = new RunnerInfo();
-            x.ClientName = "MiriVex";
-            x.MethodName = "SynchronizeZipCodes";
-            return x;
+            var runner = new RunnerInfo();
+            runner.ClientName = "MiriVex";
+            runner.MethodName = "SynchronizeZipCodes";
+            return runner;
         }
 
         public static RunnerInfo CreateDescriptionSync()
         {
-            var x = new RunnerInfo();
-            x.ClientName = "MiriVex";
-            x.MethodName = "AddDescriptionBC";
-            return x;
+            var runner = new RunnerInfo();
+            runner.ClientName = "MiriVex";
+            runner.MethodName = "AddDescriptionBC";
+            return runner;
         }
     }
 }

@@ -39,9 +39,9 @@ namespace CORE.Synchronizing
                     // The file name is built from ServiceCode, so "CORE" reads
                     // "CORE-Globals.json". When the load returns null, the cache becomes an empty
                     // dictionary, so Globals is never null.
-                    var o = JSON.LoadFromFile<Dictionary<string, object>>($"{ServiceCode}-Globals.json");
-                    if( o == null ) o = new Dictionary<string, object>();
-                    _globals = o;
+                    var globals = JSON.LoadFromFile<Dictionary<string, object>>($"{ServiceCode}-Globals.json");
+                    if( globals == null ) globals = new Dictionary<string, object>();
+                    _globals = globals;
                 }
                 // Because the result is cached, changing ServiceCode after the first read does not
                 // reload the globals.
