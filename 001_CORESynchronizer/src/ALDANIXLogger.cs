@@ -158,9 +158,7 @@ namespace CORE.Synchronizer
         private string Prefix()
         {
             // Four dots per open branch, so two open branches give a prefix of eight dots.
-            int num = Branches.Count * 4;
-            string pados = new string('.', num);
-            return pados;
+            return new string('.', Branches.Count * 4);
         }
 
         public void LogError(Exception exp)
@@ -228,9 +226,7 @@ namespace CORE.Synchronizer
         public void FinishLog()
         {
             this.CleanUpLogs();
-            string logTime = DateTime.Now.ToShortDateString().Replace("/", "_").Replace(":", "-");
-            logTime = $"{logTime} ({DateTime.Now.ToShortTimeString().Replace(" / ", "_").Replace(":", " - ")})";
-            string fileName = $"SyncService.CurrentLog";
+            string fileName = "SyncService.CurrentLog";
             // Error copies carry the time, as in SyncService.CurrentLog.<ddMMMyy HHmm>.ERROR.txt,
             // so they accumulate; a success copy always gets the fixed name
             // SyncService.CurrentLog.Success.
@@ -282,8 +278,8 @@ namespace CORE.Synchronizer
         private void CleanUpLogs()
         {
 
-            string[] SucessLogs = Directory.GetFiles(LogPath, "*.Success");
-            foreach(var log in SucessLogs)
+            string[] successLogs = Directory.GetFiles(LogPath, "*.Success");
+            foreach(var log in successLogs)
             {
                 try
                 {

@@ -53,8 +53,6 @@ namespace CORE.Synchronizer.Slack
         /// </summary>
         private ILogger OtherLogger;
 
-        private static readonly Encoding _encoding = new UTF8Encoding();
-
         private SlackLogger() { }
 
         /// <summary>
@@ -199,9 +197,7 @@ namespace CORE.Synchronizer.Slack
 
                 // UploadValues sends the form URL-encoded and blocks until the webhook replies; a
                 // failed request throws to the caller.
-                var response = client.UploadValues(hook, "POST", data);
-
-                string responseText = _encoding.GetString(response);
+                client.UploadValues(hook, "POST", data);
             }
         }
 
