@@ -51,11 +51,11 @@ namespace CORE.Synchronizer
             List<RunnerInfo> result = new List<RunnerInfo>();
             foreach (var file in files)
             {
-                var jsonstring = LWP.Business.JSON.LoadFromFile<RunnerInfo>(file);
+                var runner = LWP.Business.JSON.LoadFromFile<RunnerInfo>(file);
                 // An unreadable runner is left where it is and the others are still read.
-                if (jsonstring == null) continue;
-                jsonstring.FileLocation = file;
-                result.Add(jsonstring);
+                if (runner == null) continue;
+                runner.FileLocation = file;
+                result.Add(runner);
             }
 
             return result;
@@ -64,7 +64,7 @@ namespace CORE.Synchronizer
         /// Unlike journals, a runner is queued only for the system named as its client. If no
         /// synchronizer matches that name, nothing is saved.
         /// </summary>
-        public static void DistributRunner(RunnerInfo info)
+        public static void DistributeRunner(RunnerInfo info)
         {
             string forName = info.ClientName;
             Settings.Synchronizers.ForEach(x =>
@@ -79,7 +79,7 @@ namespace CORE.Synchronizer
         /// The record is queued for every configured system except the one it came from, so a
         /// change is not sent back to its source.
         /// </summary>
-        public static void DistributJournalToOtherClients(JournalRecord info)
+        public static void DistributeJournalToOtherClients(JournalRecord info)
         {
 
             string fromName = info.From;
@@ -114,9 +114,9 @@ namespace CORE.Synchronizer
 
 
 
-        public static void SaveRunner(string forSystem, RunnerInfo x)
+        public static void SaveRunner(string forSystem, RunnerInfo runner)
         {
-            string name = $"RunMethod_{ x.MethodName}.Runner";
+            string name = $"RunMethod_{ runner.MethodName}.Runner";
 
             string folder = Path.Combine(Settings.JournalLocation, forSystem);
             if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
@@ -126,7 +126,7 @@ namespace CORE.Synchronizer
 
             // Only one pending request per method name is kept per system; later requests for that
             // method are dropped until this file is archived.
-            if (!File.Exists(fullname)) LWP.Business.JSON.DumpToFile(fullname, x);
+            if (!File.Exists(fullname)) LWP.Business.JSON.DumpToFile(fullname, runner);
 
         }
 
@@ -156,10 +156,10 @@ namespace CORE.Synchronizer
                 var journal = LWP.Business.JSON.LoadFromFile<JournalRecord>(file);
                 if (journal == null)
                 {
-                    var ss = $"There was an error decrypting the journal.  We will skip this journal and move on to the next:\nJournal: {file}\n" +
+                    var message = $"There was an error decrypting the journal.  We will skip this journal and move on to the next:\nJournal: {file}\n" +
                         $"Error: Could not deserialize the journal.\n" +
                     $"Stack: JournalManager.GetStoredJournals";
-                    StatusLogger.AddToSlack(ss);
+                    StatusLogger.AddToSlack(message);
                     // The unreadable file is renamed so that later passes do not pick it up again.
                     File.Move(file, FreeErrorName(file));
                     continue;
@@ -181,10 +181,10 @@ namespace CORE.Synchronizer
             List<RepositoryItemKeyInfo> result = new List<RepositoryItemKeyInfo>();
             foreach (var file in files)
             {
-                var journal = LWP.Business.JSON.LoadFromFile<RepositoryItemKeyInfo>(file);
-                if (journal == null) continue;
-                journal.JournalFilePath = file;
-                result.Add(journal);
+                var indexer = LWP.Business.JSON.LoadFromFile<RepositoryItemKeyInfo>(file);
+                if (indexer == null) continue;
+                indexer.JournalFilePath = file;
+                result.Add(indexer);
 
             }
             return result;
@@ -225,33 +225,33 @@ namespace CORE.Synchronizer
             // A null result means either an empty folder or an unreadable file that was set aside
             // as ".ERROR". Callers cannot tell these two cases apart.
             if (!files.Any()) return null;
-            var result = files.FirstOrDefault();
-            if (String.IsNullOrEmpty(result)) return null;
-            var journal = LWP.Business.JSON.LoadFromFile<JournalRecord>(result);
+            var file = files.FirstOrDefault();
+            if (String.IsNullOrEmpty(file)) return null;
+            var journal = LWP.Business.JSON.LoadFromFile<JournalRecord>(file);
             if (journal == null)
             {
-                var ss = $"There was an error decrypting the journal.  We will skip this journal and move on to the next:\nJournal: {result}\n" +
+                var message = $"There was an error decrypting the journal.  We will skip this journal and move on to the next:\nJournal: {file}\n" +
                     $"Error: Could not deserialize the journal.\n" +
                     $"Stack: JournalManager.GetNextJournal";
-                StatusLogger.AddToSlack(ss);
-                File.Move(result, FreeErrorName(result));
+                StatusLogger.AddToSlack(message);
+                File.Move(file, FreeErrorName(file));
                 return null;
             }
-            journal.JournalFilePath = result;
+            journal.JournalFilePath = file;
             return journal;
         }
         internal static void ReprocessSkippedJournals(string forClient)
         {
             string folder = System.IO.Path.Combine(Settings.JournalLocation, forClient);
             if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
-            var result = System.IO.Directory.GetFiles(folder, "*.Issue");
-            foreach (var i in result)
+            var files = System.IO.Directory.GetFiles(folder, "*.Issue");
+            foreach (var file in files)
             {
-                string newFilePath = Path.ChangeExtension(i, ".Journal");
+                string newFilePath = Path.ChangeExtension(file, ".Journal");
                 // If a fresh ".Journal" with the same name is already queued, that file wins and
                 // the skipped copy is deleted.
-                if (!File.Exists(newFilePath)) System.IO.File.Move(i, newFilePath);
-                else System.IO.File.Delete(i);
+                if (!File.Exists(newFilePath)) System.IO.File.Move(file, newFilePath);
+                else System.IO.File.Delete(file);
             }
 
         }

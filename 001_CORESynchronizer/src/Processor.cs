@@ -93,8 +93,7 @@ namespace CORE.Synchronizer {
 		internal string CoreName {
 			get {
 				try {
-					var name = "CORE [" + Core.ServiceCode + "]";
-					return name;
+					return "CORE [" + Core.ServiceCode + "]";
 				} catch {
 					return "CORE [@" + this.Settings.CoreAPILocation + "]";
 				}
@@ -121,8 +120,8 @@ namespace CORE.Synchronizer {
 			StatusLogger.AddToSlack( $"LimsConnect polling every {this.Settings.SyncIntervalInMinutes} minute(s)." );
 
 			Task.Factory.StartNew( () => {
-				var x = 0;  //actual count
-				var y = this.GetInterval(); //time to count to
+				var elapsed = 0;  //actual count
+				var interval = this.GetInterval(); //time to count to
 
 				while ( true ) {
 					//Delay
@@ -130,7 +129,7 @@ namespace CORE.Synchronizer {
 					// The counter grows by 30001 per 30-second sleep, so a 1-minute interval
 					// (60000 ms) fires on the second wake, about every 60 seconds. A 0-minute
 					// setting gives an interval of 0, so a sync runs on every wake.
-					x = x + 30001;
+					elapsed = elapsed + 30001;
 
 					if ( _cancellationToken.IsCancellationRequested )
 						return;
@@ -139,8 +138,8 @@ namespace CORE.Synchronizer {
 					// running. Cancellation is checked only after the sleep, so stopping can take
 					// up to 30 seconds.
 					try {
-						if ( x >= y ) {
-							x = 0;
+						if ( elapsed >= interval ) {
+							elapsed = 0;
 							this.DoSyncProcess();
 						}
 
@@ -157,7 +156,7 @@ namespace CORE.Synchronizer {
 			_syncStatus = new StatusLogger( "ProcessingNOW.log" );
 			try {
 				SyncStatus.BeginBranch( "Do Sync Process" );
-				Core.SetLogger( (ILogManager)SyncStatus );
+				Core.SetLogger( SyncStatus );
 				Core.ResetLogin();
 
 				bool processingAvailable = true;
@@ -268,8 +267,8 @@ namespace CORE.Synchronizer {
 			if ( this.Settings.CoreConnector != null ) {
 				try {
 					string libFile = this.Settings.CoreConnector.LibraryFile;
-					Assembly mAssem = Assembly.LoadFrom( libFile );
-					var connector = ( CORE.Support.CoreConnectionV8 )mAssem.CreateInstance( this.Settings.CoreConnector.Namespace );
+					Assembly assembly = Assembly.LoadFrom( libFile );
+					var connector = ( CORE.Support.CoreConnectionV8 )assembly.CreateInstance( this.Settings.CoreConnector.Namespace );
 					if ( connector == null )
 						throw new Exception( "Could not load the Core Connector Namespace: " + this.Settings.CoreConnector.Namespace );
 					_core = connector;
@@ -288,18 +287,18 @@ namespace CORE.Synchronizer {
 			clients.ForEach( clientSyncInfo => {
 				try {
 					string libFile = clientSyncInfo.LibraryFile;
-					Assembly mAssem = Assembly.LoadFrom( libFile );
-					var clientSync = ( IClientSynchronizer )mAssem.CreateInstance( clientSyncInfo.Namespace );
+					Assembly assembly = Assembly.LoadFrom( libFile );
+					var clientSync = ( IClientSynchronizer )assembly.CreateInstance( clientSyncInfo.Namespace );
 					if ( clientSync == null )
 						throw new Exception( "Could not load the Client Side Library Namespace: " + clientSyncInfo.Namespace );
 
-					var ssetup = new ClientSynchronizerSetup() {
+					var setup = new ClientSynchronizerSetup() {
 						AppId = clientSyncInfo.Name ,
 						Settings = this.Settings ,
 						CoreConnection = Core ,
 						Logger = this.Logger
 					};
-					clientSync.Setup( ssetup );
+					clientSync.Setup( setup );
 					// Dictionary.Add throws on a duplicate name. That exception is caught below,
 					// so the second synchronizer with the same name is reported and skipped.
 					ClientSynchronizers.Add( clientSyncInfo.Name , clientSync );
@@ -393,7 +392,7 @@ namespace CORE.Synchronizer {
 						continue;
 					}
 					availableForProcessing = true;
-					JournalManager.DistributJournalToOtherClients( journal );
+					JournalManager.DistributeJournalToOtherClients( journal );
 					journalsAdded++;
 					SyncStatus.LogEvent( "Received [" + journal.Title + "]" , false );
 				}
@@ -403,7 +402,7 @@ namespace CORE.Synchronizer {
 				var runners = Core.GetServiceRunners( 50 );
 				foreach ( var runner in runners ) {
 					availableForProcessing = true;
-					JournalManager.DistributRunner( runner );
+					JournalManager.DistributeRunner( runner );
 					this.Core.ArchiveJournal( runner.FromKey );
 					SyncStatus.LogEvent( "RUNNER: [" + runner.MethodName + "]" , false );
 					journalsAdded++;
@@ -446,7 +445,7 @@ namespace CORE.Synchronizer {
 		}
 
 		void GetNextJournalsFromClient( string clientName , IClientSynchronizer sync ) {
-			var supportEmail = ( sync as IClientSynchronizer ).SupportEmailAddress;
+			var supportEmail = sync.SupportEmailAddress;
 			int journalNumber = 0;
 			try {
 				List<JournalIndex> journalIndices = sync.GetNextJournals();
@@ -564,8 +563,8 @@ namespace CORE.Synchronizer {
 					SyncInfo.StepName = "ProcessCoreJournals";  //this occured inside the ProcessCoreJournals method
 					SyncStatus.CurrentSyncInfo = SyncInfo;
 					try {
-						var lfromKey = SyncInfo.FromKey;
-						SyncStatus.LogEvent( "Searching for ClientKey " + SyncInfo.From + "." + lfromKey + " in " + SyncInfo.To + "." , false );
+						var fromKey = SyncInfo.FromKey;
+						SyncStatus.LogEvent( "Searching for ClientKey " + SyncInfo.From + "." + fromKey + " in " + SyncInfo.To + "." , false );
 						var item = Core.GetOrNewByClientKey( SyncInfo.ToRepo , SyncInfo.From , SyncInfo.FromKey );
 						// A null result means core declined the record. The entry is archived on
 						// both sides so it is not sent again.
@@ -578,12 +577,12 @@ namespace CORE.Synchronizer {
 						}
 						JObject src = JObject.FromObject( item , JSON.Serializer );
 						if ( !string.IsNullOrEmpty( src.Get( "key" )?.ToString() ) )
-							SyncStatus.LogEvent( "Found: " + SyncInfo.From + "." + lfromKey + " == " + src.Get( "key" ).Value<string>() , false );
+							SyncStatus.LogEvent( "Found: " + SyncInfo.From + "." + fromKey + " == " + src.Get( "key" ).Value<string>() , false );
 
 						client.SetCurrentSyncInformation( SyncInfo );
 
 						//retrieve data from outside resource 
-						SyncStatus.LogEvent( "Retrieving from " + SyncInfo.From + " - [" + SyncInfo.FromRepo + "." + lfromKey + "] ..." , false );
+						SyncStatus.LogEvent( "Retrieving from " + SyncInfo.From + " - [" + SyncInfo.FromRepo + "." + fromKey + "] ..." , false );
 						var updatedItem = client.UpdateCoreJournalItem( journal , item );   //<< OUTSIDE RESOURCE!
 
 						if ( updatedItem == null ) {
@@ -636,11 +635,11 @@ namespace CORE.Synchronizer {
 							continue;
 						}
 						journal.CoreKey = key;
-						SyncStatus.LogEvent( "Completed - " + journal.RepoName + " CORE item: " + key + " is synced with " + journal.From + " itemId: " + lfromKey + ";" , false );
+						SyncStatus.LogEvent( "Completed - " + journal.RepoName + " CORE item: " + key + " is synced with " + journal.From + " itemId: " + fromKey + ";" , false );
 
 						// This is forwarded to the other clients before archiving, so a crash in
 						// between can re-send the entry but never lose it.
-						JournalManager.DistributJournalToOtherClients( journal );
+						JournalManager.DistributeJournalToOtherClients( journal );
 						JournalManager.ArchiveJournal( journal );
 
 						src = this.Core.Get( journal.RepoName , key );
@@ -762,8 +761,7 @@ namespace CORE.Synchronizer {
 				}
 			};
 
-			var retval =  Task.Run<bool>( () => func.Invoke(clientSync, runner));
-			retval.Wait();
+			Task.Run( () => func.Invoke(clientSync, runner)).Wait();
 
 		}
 
@@ -780,7 +778,6 @@ namespace CORE.Synchronizer {
 		}
 
 		bool ProcessClientJournal( string clientName , IClientSynchronizer client , JournalRecord journal ) {
-			var title = journal.Title ?? "";
 			SyncStatus.LogEvent( "[" + clientName + "] Processing " + journal.Title + "." , false );
 
 			// Let's Get Syncing!
@@ -1026,15 +1023,15 @@ namespace CORE.Synchronizer {
 			string message = string.Empty;
 			if ( found != null ) {
 				// Minutes offline, rounded, counted from StartedStamp.
-				int tHour = Convert.ToInt32( DateTime.Now.Subtract( found.StartedStamp ).TotalMinutes );
+				int minutesOffline = Convert.ToInt32( DateTime.Now.Subtract( found.StartedStamp ).TotalMinutes );
 				// Each system triggers a support alert at most once every 30 minutes. Checks in
 				// between are only logged.
 				if ( found.NextNotifyStamp > DateTime.Now ) {
-					message = String.Format( "[{0}] is still OFFLINE! Been offline for {1} minutes. Support Personal has already been notified!" , name , tHour );
+					message = String.Format( "[{0}] is still OFFLINE! Been offline for {1} minutes. Support Personal has already been notified!" , name , minutesOffline );
 					SyncStatus.LogEvent( message , false );
 					return;
 				}
-				message = String.Format( "[{0}] is still OFFLINE! Been offline for {1} minutes. \n \n Error: \n {2} " , name , tHour , ex.Message );
+				message = String.Format( "[{0}] is still OFFLINE! Been offline for {1} minutes. \n \n Error: \n {2} " , name , minutesOffline , ex.Message );
 			} else {
 				found = OffLineSystems.Add( name );
 				lock ( this.NotifiedSystems ) this.NotifiedSystems.Add( found );
@@ -1061,8 +1058,8 @@ namespace CORE.Synchronizer {
 			if ( found == null )
 				return;
 
-			int tHour = Convert.ToInt32( DateTime.Now.Subtract( found.StartedStamp ).TotalMinutes );
-			string message = String.Format( "{0} is now responding to calls.  It was offline for a total of {1} minutes!" , name , tHour );
+			int minutesOffline = Convert.ToInt32( DateTime.Now.Subtract( found.StartedStamp ).TotalMinutes );
+			string message = String.Format( "{0} is now responding to calls.  It was offline for a total of {1} minutes!" , name , minutesOffline );
 
 
 			SyncStatus.LogEvent( message , true );
@@ -1077,13 +1074,13 @@ namespace CORE.Synchronizer {
 		bool IsClientOnLine( string clientName , IClientSynchronizer sync ) {
 			try {
 				var response = sync.IsOnline;
-				var test = response.IsGood;
-				if ( !test )
+				var isGood = response.IsGood;
+				if ( !isGood )
 					NotifyOffline( clientName , new ClientOfflineException( response.Message ) , sync );
 				else
 					ResetOffline( clientName , sync );
 
-				return test;
+				return isGood;
 			} catch ( Exception ex ) {
 				NotifyOffline( clientName , ex , sync );
 				return false;
@@ -1092,14 +1089,14 @@ namespace CORE.Synchronizer {
 
 		internal bool IsCoreOnline() {
 			try {
-				var test = this.Core.IsOnline( true );
+				var isOnline = this.Core.IsOnline( true );
 				// Online state is cleared before the readiness check, so a reachable core that is
 				// not ready still counts as online for alerts.
 				ResetOffline( this.CoreName );
-				if ( test ) {
+				if ( isOnline ) {
 					return this.IsCoreReady();
 				}
-				return test;
+				return isOnline;
 			} catch ( CoreOfflineException offlineEx ) {
 				NotifyOffline( this.CoreName , offlineEx );
 				return false;
@@ -1135,13 +1132,13 @@ namespace CORE.Synchronizer {
 
 			long expectedCount = 0;
 			if ( !Common.Globals.ContainsKey( "testOrderCounts" ) ) {
-				var globs = JSON.LoadFromFile<Dictionary<string , object>>( ( this.ServiceCode ) + "_Globals.json" );
-				if ( globs != null ) {
-					foreach ( var key in globs ) {
+				var savedGlobals = JSON.LoadFromFile<Dictionary<string , object>>( ( this.ServiceCode ) + "_Globals.json" );
+				if ( savedGlobals != null ) {
+					foreach ( var key in savedGlobals ) {
 						Common.Globals.Add( key.Key , key.Value );
 					}
 				}
-				if ( globs == null ) {
+				if ( savedGlobals == null ) {
 					Common.Globals.Add( "testOrderCounts" , count );
 				} else {
 					if ( Common.Globals.ContainsKey( "testOrderCounts" ) )
@@ -1186,7 +1183,7 @@ namespace CORE.Synchronizer {
 
 		internal void TestIcdLookup() {
 			var orderTests = new List<string>();
-			string codes = Convert.ToString( "Z71.51,Z71.0,F11" );
+			string codes = "Z71.51,Z71.0,F11";
 			if ( !String.IsNullOrEmpty( codes ) ) {
 				string [] icdCodes = codes.Split( ',' );
 				foreach ( var icdCode in icdCodes ) {
@@ -1236,7 +1233,7 @@ namespace CORE.Synchronizer {
 			return retVal;
 		}
 
-		#region DevlopmentTools
+		#region DevelopmentTools
 
 		public void ConvertToOldCore() {
 			var sandbox = new CoreConnectionV8("http://127.0.0.1.xip.io:5000" , "<user>" , "<password>" , false , false);
@@ -1253,10 +1250,10 @@ namespace CORE.Synchronizer {
 				foreach ( JObject item in batch.Data ) {
 					var ckey = item[ "clientKey" ].Value<string>();
 					if ( !String.IsNullOrEmpty( ckey ) ) {
-						JObject key = sandbox.Upsert<JObject>( resource , item , false );
+						sandbox.Upsert<JObject>( resource , item , false );
 					}
 				}
-				if ( batch.Data.Count() < 300 )
+				if ( batch.Data.Count() < qryFilter.NumberPerPage )
 					break;
 
 				qryFilter.PageNumber = qryFilter.PageNumber + 1;
@@ -1280,8 +1277,8 @@ namespace CORE.Synchronizer {
 		}
 
 		void CreatePollTimer( TimeSpan interval , Action action ) {
-			var _timer = new Timer( DoTheAction );
-			_timer.Change( interval , interval );       // Executes on the successful result of the previous action.
+			var timer = new Timer( DoTheAction );
+			timer.Change( interval , interval );       // Executes on the successful result of the previous action.
 		}
 
 		public void ScheduleAction( Action action , DateTime executionTime ) {

@@ -60,12 +60,12 @@ namespace CORE.Synchronizer
         /// </summary>
         private void FormSync_Load(object sender, EventArgs e)
         {
-            var _Assembly = Assembly.GetExecutingAssembly();
-            FileVersionInfo _FileVersionInfo = FileVersionInfo.GetVersionInfo(_Assembly.Location);
+            var assembly = Assembly.GetExecutingAssembly();
+            FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
 
-            this.Text = "Synchronizer - v" + _FileVersionInfo.FileVersion;
+            this.Text = "Synchronizer - v" + fileVersionInfo.FileVersion;
 
-            this.labelStatus.Text = "LimsConnect v" + _FileVersionInfo.FileVersion + " Running...";
+            this.labelStatus.Text = "LimsConnect v" + fileVersionInfo.FileVersion + " Running...";
 
             this.labelPath.Text = "Running from " + AppDomain.CurrentDomain.BaseDirectory;
 
@@ -251,9 +251,9 @@ namespace CORE.Synchronizer
             EnableDisableAllButtons(false);
             try
             {
-                var grabed = _processor.RetrieveJournalsFromService();
+                var retrieved = _processor.RetrieveJournalsFromService();
                 // When nothing is retrieved, no message is shown.
-                if (grabed)
+                if (retrieved)
                 {
                     var pending = _processor.HowManyPendingJournalsForClients();
                     var str = String.Join("\n", pending.ToArray());
@@ -302,8 +302,8 @@ namespace CORE.Synchronizer
             try
             {
                 _processor.RetrieveJournalsFromClients();
-                var iCoreJournalsCount = this._processor.HowManyPendingJournalForCore();
-                var str = String.Format("Done, we now have {0} journals to be processed by core!", iCoreJournalsCount);
+                var coreJournalsCount = this._processor.HowManyPendingJournalForCore();
+                var str = String.Format("Done, we now have {0} journals to be processed by core!", coreJournalsCount);
                 MessageBox.Show(str, "Core Journals");
             }
             catch (System.Exception ex)
@@ -331,8 +331,7 @@ namespace CORE.Synchronizer
                 // CleanUp must run first so queued items are picked up by this processing pass.
                 _processor.ProcessCoreJournals();
 
-                var str = "Done!";
-                MessageBox.Show(str, "Core Journals");
+                MessageBox.Show("Done!", "Core Journals");
             }
             catch (System.Exception ex)
             {
@@ -353,8 +352,7 @@ namespace CORE.Synchronizer
             try
             {
                 _processor.ProcessNotifications();
-                var str = "Done!";
-                MessageBox.Show(str, "Core Journals");
+                MessageBox.Show("Done!", "Core Journals");
             }
             catch (System.Exception ex)
             {
@@ -388,8 +386,8 @@ namespace CORE.Synchronizer
             {
                 // GetCallingAssembly reports the assembly of the caller of this getter, which from
                 // EndProcesses is this form's assembly.
-                var _Assembly = Assembly.GetCallingAssembly();
-                return Path.GetDirectoryName(_Assembly.Location);
+                var assembly = Assembly.GetCallingAssembly();
+                return Path.GetDirectoryName(assembly.Location);
             }
         }
         #endregion
@@ -443,13 +441,12 @@ namespace CORE.Synchronizer
 
                 foreach (var file in files)
                 {
-                    var filename = Path.GetFileName(file);
                     // Every matching substring is removed from the full path, not only from the
                     // start, so the file is moved to the resulting path.
-                    string UNCPath = @"100-Report.DquaroMex ConsultingALDANIX.Sync.aims.dcsFtpDCPHLInbox";
+                    string prefix = @"100-Report.DquaroMex ConsultingALDANIX.Sync.aims.dcsFtpDCPHLInbox";
 
                     // new file name, remove the prefix
-                    var newname = file.Replace(UNCPath, "");
+                    var newname = file.Replace(prefix, "");
                     File.Move(file, newname);
 
 
