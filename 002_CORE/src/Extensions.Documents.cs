@@ -31,11 +31,11 @@ namespace LWP.Business
                 // Resolves to the folder of the assembly that called this property, not the folder
                 // of this library.
                 var asm = Assembly.GetCallingAssembly();
-                string CodeBasePath = System.IO.Path.GetDirectoryName(asm.Location);
-                if (CodeBasePath.StartsWith("file:\\", StringComparison.OrdinalIgnoreCase))
-                    CodeBasePath = CodeBasePath.Substring(6);
+                string appPath = System.IO.Path.GetDirectoryName(asm.Location);
+                if (appPath.StartsWith("file:\\", StringComparison.OrdinalIgnoreCase))
+                    appPath = appPath.Substring(6);
 
-                return CodeBasePath;
+                return appPath;
             }
         }
 
